@@ -34,7 +34,7 @@ public class SetupTests:IDisposable{
   Start(url,Sha(fault=="digest"?new byte[1]:archive),archive.Length,"--verify-only");
   Assert.Equal(1,Exit()); Assert.False(Directory.Exists(App));
   // Refused before anything is unpacked, and no "x" is written outside the unpack folder.
-  Assert.Empty(Directory.GetFiles(dir,"*",SearchOption.AllDirectories).Where(f=>f.EndsWith(".exe")||Path.GetFileName(f)=="x"));
+  Assert.DoesNotContain(Directory.GetFiles(dir,"*",SearchOption.AllDirectories),f=>f.EndsWith(".exe")||Path.GetFileName(f)=="x");
  }
 
  [Fact] public void InstallRetriesThenSwapsInTheNewBundle(){
