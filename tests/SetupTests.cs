@@ -32,7 +32,7 @@ public class SetupTests:IDisposable{
   var body=fault=="long"?archive.Concat(new byte[1]).ToArray():fault=="short"?archive.Take(archive.Length-1).ToArray():archive;
   var url=fault=="redirect"?Serve(r=>{r.StatusCode=301;r.RedirectLocation=server.Prefixes.First()+"good.zip";},Body(archive)):Serve(Body(body));
   Start(url,Sha(fault=="digest"?new byte[1]:archive),archive.Length,"--verify-only");
-  Assert.Equal(1,Exit()); Assert.False(Directory.Exists(App));
+  Assert.Equal(1,Exit()); Assert.False(Directory.Exists(App)); Assert.Empty(Directory.GetDirectories(Programs,".renneren-setup-*"));
   // Refused before anything is unpacked, and no "x" is written outside the unpack folder.
   Assert.DoesNotContain(Directory.GetFiles(dir,"*",SearchOption.AllDirectories),f=>f.EndsWith(".exe")||Path.GetFileName(f)=="x");
  }
@@ -40,13 +40,13 @@ public class SetupTests:IDisposable{
  [Fact] public void InstallRetriesThenSwapsInTheNewBundle(){
   Directory.CreateDirectory(App); File.WriteAllText(Path.Combine(App,"old.txt"),"old");
   var good=Archive(Exe); Start(Serve(Body(good.Take(100).ToArray()),Body(good)),Sha(good),good.Length);
-  Click("Download and install"); WaitFor("^Try again$"); Assert.False(setup.HasExited); Assert.Equal(new[]{"old.txt"},Directory.GetFiles(App).Select(Path.GetFileName)); var failed=Directory.GetDirectories(Programs,".renneren-setup-*");
-  Click("Try again"); Exit();
+  Click("Download and install"); WaitFor("^Try again$"); Assert.False(setup.HasExited); Assert.Equal(new[]{"old.txt"},Directory.GetFiles(App).Select(Path.GetFileName)); Assert.Empty(Directory.GetDirectories(Programs,".renneren-setup-*"));
+  Click("Try again"); Assert.Equal(0,Exit());
   var exe=Path.Combine(App,"Renneren Desktop.exe"); Assert.True(File.Exists(exe)); Assert.False(File.Exists(Path.Combine(App,"old.txt")));
   Assert.True(File.Exists(Path.Combine(Directory.GetDirectories(Programs,"Renneren Desktop.backup-*").Single(),"old.txt")));
   Assert.Equal(new[]{exe,App},File.ReadAllLines(Path.Combine(dir,"Renneren Desktop.lnk")));
   var log=Path.Combine(dir,"Renneren Desktop.log"); for(int i=0;i<300&&!File.Exists(log);i++)Thread.Sleep(100); Assert.Equal("opened "+exe,File.ReadAllText(log).Trim());
-  Assert.Equal(failed,Directory.GetDirectories(Programs,".renneren-setup-*"));
+  Assert.Empty(Directory.GetDirectories(Programs,".renneren-setup-*"));
  }
 
  [Fact] public void ARunningCopyInTheInstallFolderBlocksTheSwap(){
